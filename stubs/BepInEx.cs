@@ -31,7 +31,6 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string PluginPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
     }
 
@@ -62,11 +61,11 @@ namespace BepInEx.Bootstrap
         // plug-in to the manager object, which runs its Awake.
         public static void Start(string gameDirectory)
         {
-            Paths.PluginPath = Directory.CreateDirectory(Path.Combine(gameDirectory, "BepInEx", "plugins")).FullName;
+            var plugins = Directory.CreateDirectory(Path.Combine(gameDirectory, "BepInEx", "plugins")).FullName;
             Paths.ConfigPath = Directory.CreateDirectory(Path.Combine(gameDirectory, "BepInEx", "config")).FullName;
             var manager = new GameObject("BepInEx_Manager");
             var context = AssemblyLoadContext.GetLoadContext(typeof(Chainloader).Assembly);
-            foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Order())
+            foreach (var dll in Directory.GetFiles(plugins, "*.dll", SearchOption.AllDirectories).Order())
                 foreach (var type in context.LoadFromAssemblyPath(dll).GetTypes())
                     if (type.GetCustomAttribute<BepInPlugin>() is { } metadata)
                     {

@@ -9,7 +9,7 @@ using UnityEngine.InputSystem;
 
 public class SteamManager : MonoBehaviour
 {
-    public static bool Initialized { get; set; } = true;
+    public static bool Initialized => true;
 }
 
 public class SteamLobby : MonoBehaviour

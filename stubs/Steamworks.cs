@@ -9,13 +9,11 @@ public struct CSteamID(ulong id)
     public ulong m_SteamID = id;
     public static readonly CSteamID Nil = default;
     public bool IsValid() => m_SteamID != 0;
-    public static explicit operator ulong(CSteamID steamID) => steamID.m_SteamID;
 }
 
 public static class SteamUser
 {
-    public static ulong LocalId = 76561197960265729;
-    public static CSteamID GetSteamID() => new(LocalId);
+    public static CSteamID GetSteamID() => new(76561197960265729);
 }
 
 public static class SteamMatchmaking

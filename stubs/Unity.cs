@@ -100,8 +100,6 @@ public class RectTransform : Transform
 // The host's loop: one call is one frame.
 public static class Engine
 {
-    static readonly Dictionary<(Type, string), MethodInfo> messages = new();
-
     public static void Frame(float deltaTime = 1 / 60f)
     {
         Time.deltaTime = deltaTime;
@@ -113,12 +111,9 @@ public static class Engine
 
     internal static void Send(Component c, string message)
     {
-        if (!messages.TryGetValue((c.GetType(), message), out var m))
-        {
-            for (var t = c.GetType(); t != null && m == null; t = t.BaseType)
-                m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            messages[(c.GetType(), message)] = m;
-        }
+        MethodInfo m = null;
+        for (var t = c.GetType(); t != null && m == null; t = t.BaseType)
+            m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
         m?.Invoke(c, BindingFlags.DoNotWrapExceptions, null, null, null);
     }
 }
@@ -171,7 +166,6 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public static Vector3 zero => default;
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 forward => new(0, 0, 1);
     public float sqrMagnitude => x * x + y * y + z * z;
