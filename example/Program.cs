@@ -45,7 +45,7 @@ float Behind() => Vector3.Distance(cam.position, me.transform.position + Vector3
 Run(0.5f);
 Console.WriteLine($"Pose: RightUpperArm at {model.BodyMesh.bones[4].localEulerAngles}, held item shown {ItemShown(me)}, camera {Behind():F2} m from the eye point");
 Run(0.5f);
-Console.WriteLine($"Half a second later the camera is {Behind():F2} m back: put back each frame, pulled back again");
+Console.WriteLine($"Half a second later still {Behind():F2} m: the pull-back does not build up");
 Physics.Walls.Add((new Vector3(0, 0, -1), new Vector3(0, 0, 1)));
 Engine.Frame();
 Console.WriteLine($"A wall 1 m behind: the camera comes in to {Behind():F2} m");
