@@ -7,8 +7,6 @@ namespace CrackEmotes.Tests;
 
 public class EmoterTests
 {
-    static Emote Shipped(string name) => Emote.Find(name);
-
     static Emoter Play(Player p, Emote emote)
     {
         var e = p.GetComponent<Emoter>();
@@ -54,7 +52,7 @@ public class EmoterTests
     public void StopsBlendingOutAndShowsTheItemAgain(string what)
     {
         var p = Spawn();
-        var e = Play(p, Shipped("Dance"));
+        var e = Play(p, Emote.Find("Dance"));
         Run(0.5f);
         Assert.True(e.Emoting);
         Assert.False(Item(p).enabled);
@@ -70,7 +68,7 @@ public class EmoterTests
     [Fact]
     public void AOneShotEndsByItself()
     {
-        var e = Play(Spawn(), Shipped("Wave"));
+        var e = Play(Spawn(), Emote.Find("Wave"));
         Run(0.5f);
         Assert.True(e.Emoting);
         Run(0.1f);
@@ -90,7 +88,7 @@ public class EmoterTests
         var p = Spawn();
         var eye = p.transform.position + Vector3.up * Player.EyeHeight;
         var probe = Camera(p).gameObject.AddComponent<Probe>();
-        Play(p, Shipped("Dance"));
+        Play(p, Emote.Find("Dance"));
         Run(0.5f);
         Assert.True(Model(p).SpectatorLook);
         Assert.Equal(0, Vector3.Distance(Camera(p).position, new Vector3(0, 1.3f, -2.5f)), 3);
@@ -105,7 +103,7 @@ public class EmoterTests
     {
         var p = Spawn();
         Plugin.ThirdPerson.Value = false;
-        Play(p, Shipped("Dance"));
+        Play(p, Emote.Find("Dance"));
         Run(0.5f);
         Assert.False(Model(p).SpectatorLook);
         Assert.Equal(0, Vector3.Distance(Camera(p).position, p.transform.position + Vector3.up * Player.EyeHeight), 3);
@@ -115,7 +113,7 @@ public class EmoterTests
     public void TheLowerBodyKeepsItsFacingUntilTheEmoteEnds()
     {
         var p = Spawn();
-        Play(p, Shipped("Dance"));
+        Play(p, Emote.Find("Dance"));
         Mouse.current.Move(new Vector2(300, 0));
         Run(0.1f);
         Assert.Equal(0, Model(p).transform.eulerAngles.y, 3);
@@ -129,7 +127,7 @@ public class EmoterTests
     {
         var p = Spawn();
         var badge = p.GetComponentInChildren<IdBadge>();
-        Play(p, Shipped("Dance"));
+        Play(p, Emote.Find("Dance"));
         Assert.Equal(0, Vector3.Distance(badge.transform.position, Bone(p, "Hips").position + new Vector3(0.15f, -0.1f, 0.1f)), 5);
         badge.currentState = IdBadge.State.Held;
         var held = badge.transform.position;
