@@ -24,7 +24,7 @@ internal static class ModHandshake
     private static string _pendingReason;
 
     internal static string LocalToken() =>
-        string.Join(";", BepInEx.Bootstrap.Chainloader.PluginInfos
+        string.Join(";", Chainloader.PluginInfos
             .OrderBy(k => k.Key)
             .Where(k => k.Key.StartsWith(GuidPrefix))
             .Select(k =>
@@ -39,7 +39,7 @@ internal static class ModHandshake
             .ToArray());
 
     private static bool IsLeader(string ownGuid) =>
-        BepInEx.Bootstrap.Chainloader.PluginInfos.Keys
+        Chainloader.PluginInfos.Keys
             .Where(k => k.StartsWith(GuidPrefix)).OrderBy(k => k).FirstOrDefault() is not { } first
         || first == ownGuid;
 
@@ -56,7 +56,7 @@ internal static class ModHandshake
     internal static string Describe(string host, string local)
     {
         static Dictionary<string, string> Parse(string s) =>
-            (s ?? "").Split(';').Where(r => r.Contains("=")).ToDictionary(t => t.Substring(0, t.IndexOf('=')), w => w.Substring(w.IndexOf('=') + 1));
+            (s ?? "").Split(';').Where(e => e.Contains("=")).ToDictionary(e => e.Substring(0, e.IndexOf('=')), e => e.Substring(e.IndexOf('=') + 1));
         var h = Parse(host);
         var l = Parse(local);
         var diffs = new List<string>();
