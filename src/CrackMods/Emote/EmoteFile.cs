@@ -46,8 +46,7 @@ internal sealed class Emote
         Bones = f.bones;
         _fps = f.fps;
         _frames = f.frames;
-        int n = Bones.Length;
-        _rot = new Quaternion[_frames * n];
+        _rot = new Quaternion[_frames * Bones.Length];
         for (int i = 0; i < _rot.Length; i++)
             _rot[i] = new Quaternion(f.rot[i * 4], f.rot[i * 4 + 1], f.rot[i * 4 + 2], f.rot[i * 4 + 3]);
         _hips = new Vector3[_frames];
@@ -251,7 +250,7 @@ internal sealed class Emoter : MonoBehaviour
         if ((_poll -= Time.deltaTime) > 0) return;
         _poll = 0.1f;
         var lobby = SteamLobby.instance != null ? SteamLobby.instance.currentLobbyID : CSteamID.Nil;
-        var id = (ulong)(_player.playerController != null ? _player.playerController.steamId : 0);
+        var id = _player.playerController != null ? _player.playerController.steamId : 0;
         if (!SteamManager.Initialized || !lobby.IsValid() || id == 0) return;
         var data = SteamMatchmaking.GetLobbyMemberData(lobby, new CSteamID(id), LobbyKey) ?? "";
         if (data == _seen) return; // count included, so play/stop and re-plays all register
