@@ -67,7 +67,7 @@ internal static class Patches
 
     // Undo the camera pull-back at the top of the owner's frame.
     [HarmonyPrefix, HarmonyPatch(typeof(Player), "Update")]
-    static void Unpose(Player __instance)
+    static void RestoreCamera(Player __instance)
     {
         if (__instance.isOwned) Emoter.RestoreCamera();
     }

@@ -125,7 +125,7 @@ internal sealed class Emoter : MonoBehaviour
     private float _time, _weight, _yaw;
     private float _poll;
     private bool _stopping;
-    private bool _dressed;
+    private bool _spectatorLook;
     private bool _cleared;
     private string _seen;
     private Renderer[] _hiddenItem;
@@ -195,10 +195,10 @@ internal sealed class Emoter : MonoBehaviour
         if (_current == null) _yaw = _model.transform.eulerAngles.y;
         _current = emote; _time = 0; _stopping = false;
         HideItem();
-        if (_player.isOwned && Plugin.ThirdPerson.Value && !_dressed)
+        if (_player.isOwned && Plugin.ThirdPerson.Value && !_spectatorLook)
         {
             _model.SetSpectatorLook(true);
-            _dressed = true;
+            _spectatorLook = true;
         }
     }
 
@@ -220,8 +220,8 @@ internal sealed class Emoter : MonoBehaviour
         _current = null; _weight = 0;
         if (_hiddenItem != null) foreach (var r in _hiddenItem) if (r != null) r.enabled = true;
         _hiddenItem = null;
-        if (_dressed && _model != null) _model.SetSpectatorLook(false);
-        _dressed = false;
+        if (_spectatorLook && _model != null) _model.SetSpectatorLook(false);
+        _spectatorLook = false;
     }
 
     // Ragdolling, stations and the animator's movement states end an emote for everyone. Locally
